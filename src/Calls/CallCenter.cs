@@ -950,7 +950,7 @@ internal static class CallCenter
         // Forced false so the next ringing call really asks the game to show the card.
         _cardShown = false;
         DrivePanel.Hide();
-        _missedUnseen = 0;
+        SeenMissed();
         _suppliedPictures.Clear();
         // CallStore is pointed at the new save folder, null when no save is loaded.
         CallStore.UseSave(folder);
