@@ -11,7 +11,6 @@ namespace UnityEngine;
 
 public enum HideFlags
 {
-    None = 0,
     DontUnloadUnusedAsset = 32,
 }
 
@@ -331,11 +330,8 @@ public class AudioClip : Object
 {
     private float[] _samples;
 
-    public int samples => _samples.Length;
-    public int frequency { get; private set; }
-
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-        new() { name = name, _samples = new float[lengthSamples * channels], frequency = frequency };
+        new() { name = name, _samples = new float[lengthSamples * channels] };
 
     public bool SetData(float[] data, int offsetSamples)
     {

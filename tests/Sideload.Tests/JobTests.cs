@@ -87,7 +87,7 @@ public class JobTests
     public void AnAnswerInAVehiclePlaysInTheDialogUntilThePlayerGetsOut()
     {
         Player.Local.IsInVehicle = true;
-        Game.Ring("a", new[] { "One", "Two", "Three" }, caller: "Ann");
+        Game.Ring("a", new[] { "<i>One</i>", "Two", "Three" }, caller: "Ann");
         Game.Run();
         Assert.Null(CallCenter.Answer());
         Assert.Equal("Ann: One", Game.Dialog());

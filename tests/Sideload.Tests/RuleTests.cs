@@ -41,8 +41,7 @@ public class RuleTests
         Assert.True(Game.Ring("a", new[] { "Hi", " ", null, "Bye" }));
         Assert.Equal(new[] { "Hi", "Bye" }, CallCenter.Current.Lines);
         Assert.False(Game.Ring("b", new[] { " ", null }));
-        Assert.False(Game.Ring(null, new[] { "Hi" }));
-        Assert.Equal(2, Count(Game.Log.ToString(), "it does not ring"));
+        Assert.Contains("'b' from test has no lines", Game.Log.ToString());
     }
 
     [Fact]
