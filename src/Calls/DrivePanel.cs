@@ -54,11 +54,7 @@ internal static class DrivePanel
     internal static void Hide() => _root?.SetActive(false);
 
     /// <summary>Lines carry the game's tags; the dialog shows them as plain text.</summary>
-    internal static void SetLine(string text)
-    {
-        if (_line != null)
-            _line.text = CallCenter.Plain(text);
-    }
+    internal static void SetLine(string text) => _line.text = CallCenter.Plain(text);
 
     /// <summary>Moves over the next frames, or at once when instant.</summary>
     internal static void SetCentered(bool centered, bool instant)
@@ -68,12 +64,9 @@ internal static class DrivePanel
             Place(centered ? 1f : 0f);
     }
 
-    /// <summary>Runs every frame while the dialog is in use, to carry out a move.</summary>
-    internal static void Tick()
-    {
-        if (_panel != null)
-            Place(Mathf.MoveTowards(_place, IsCentered ? 1f : 0f, Time.unscaledDeltaTime / MoveSeconds));
-    }
+    /// <summary>Runs every frame while the dialog is shown, to carry out a move.</summary>
+    internal static void Tick() =>
+        Place(Mathf.MoveTowards(_place, IsCentered ? 1f : 0f, Time.unscaledDeltaTime / MoveSeconds));
 
     /// <summary>
     /// Anchor and pivot slide from the left edge to the centre together, so the move needs no
@@ -82,8 +75,6 @@ internal static class DrivePanel
     private static void Place(float place)
     {
         _place = place;
-        if (_panel == null)
-            return;
         var at = new Vector2(0.5f * place, 0.5f);
         _panel.anchorMin = at;
         _panel.anchorMax = at;
