@@ -24,10 +24,9 @@ public class Object
     {
     }
 
+    /// <summary>Only textures are destroyed, and no graphics memory stands behind them here.</summary>
     public static void Destroy(Object target)
     {
-        if (target is GameObject go)
-            GameObject.Scene.Remove(go);
     }
 }
 

@@ -72,7 +72,7 @@ internal static class Program
             if (command == "quit")
                 return;
             try { Run(command, rest); }
-            catch (Exception ex) when (ex is FormatException or ArgumentException or InvalidOperationException)
+            catch (Exception ex) when (ex is FormatException or ArgumentException)
             {
                 Console.WriteLine($"host: {ex.Message}");
             }
