@@ -24,7 +24,7 @@ public class Object
     {
     }
 
-    /// <summary>Only textures are destroyed, and no graphics memory stands behind them here.</summary>
+    /// <summary>No native memory stands behind textures or call data here, so nothing is freed.</summary>
     public static void Destroy(Object target)
     {
     }

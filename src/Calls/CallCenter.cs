@@ -116,7 +116,7 @@ internal static class CallCenter
         /// </summary>
         internal bool Withdrawn;
         /// <summary>
-        /// Game-side call data built lazily by DataOf. It is set back to null whenever the start
+        /// Game-side call data built lazily by DataOf. ReleaseData destroys it whenever the start
         /// line or caller may have changed, so the next use rebuilds it.
         /// </summary>
         internal PhoneCallData Data;
@@ -256,7 +256,7 @@ internal static class CallCenter
         ApplyOptions(call, options);
         // A call still on the screen keeps its data — the call screen runs on the same object.
         if (call.State != State.Talking)
-            call.Data = null;
+            ReleaseData(call);
 
         if (isNew)
             Core.Log?.Msg($"calls: '{id}' from {call.Source} queued ({call.Lines.Length} lines, caller '{name}'" +
@@ -365,7 +365,7 @@ internal static class CallCenter
         call.WasInVehicle = player != null && player.IsInVehicle;
         // A call that rang again after a hang-up starts over from its first line, with fresh data.
         call.StartLine = 0;
-        call.Data = null;
+        ReleaseData(call);
 
         PhoneScreen.Lower();
         // Show returns false when the dialog cannot be used; the next branch then falls back to
@@ -436,7 +436,7 @@ internal static class CallCenter
             call.Drive = false;
             // Clamped so the start line stays inside the call's lines.
             call.StartLine = Math.Min(call.DriveLine, call.Lines.Length - 1);
-            call.Data = null;
+            ReleaseData(call);
             call.StartAt = Time.unscaledTime;   // right away — the player pressed the key
             Core.Log?.Msg($"calls: '{call.Id}' moves to the middle at line {call.StartLine + 1}.");
             Changed();
@@ -686,7 +686,7 @@ internal static class CallCenter
             DrivePanel.Hide();
             call.Drive = false;
             call.StartLine = Math.Min(call.DriveLine, call.Lines.Length - 1);
-            call.Data = null;
+            ReleaseData(call);
             // Same 0.35 s delay as an answer on foot before the call screen opens.
             call.StartAt = Time.unscaledTime + 0.35f;
             Core.Log?.Msg($"calls: the player left the car during '{call.Id}' - the call screen takes over at line {call.StartLine + 1}.");
@@ -741,7 +741,7 @@ internal static class CallCenter
             call.State = State.Ringing;
             call.RetryAt = Time.time + RedialDelay;
             // Sent to the call screen again next time round.
-            call.Data = null;
+            ReleaseData(call);
             Core.Log?.Msg($"calls: '{call.Id}' was closed before its last line - it rings again in {RedialDelay:0}s.");
             Changed();
             return;
@@ -884,7 +884,7 @@ internal static class CallCenter
     /// </summary>
     private static PhoneCallData DataOf(Call call)
     {
-        // Cached on the call until one of the callers that reset Data sets it back to null.
+        // Cached on the call until ReleaseData drops it.
         if (call.Data != null)
             return call.Data;
         var caller = ScriptableObject.CreateInstance<CallerID>();
@@ -914,6 +914,20 @@ internal static class CallCenter
         }));
         call.Data = data;
         return data;
+    }
+
+    /// <summary>
+    /// Drops the call's data so the next use rebuilds it. The old objects are kept through the
+    /// unloading of unused assets, so they are destroyed here, or they would pile up for the
+    /// session; the picture is the caller's own and stays.
+    /// </summary>
+    private static void ReleaseData(Call call)
+    {
+        if (call.Data == null)
+            return;
+        Object.Destroy(call.Data.CallerID);
+        Object.Destroy(call.Data);
+        call.Data = null;
     }
 
     // ---- resetting with the save ------------------------------------------
