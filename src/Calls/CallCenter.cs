@@ -200,12 +200,12 @@ internal static class CallCenter
         // The trimmed id is the key for Find, so " Mom " and "mom" address the same call.
         id = id.Trim();
         // Blank and null lines are dropped, e.g. {"Hi", " ", null, "Bye"} keeps two lines.
-        var further = new List<string>();
+        var usable = new List<string>();
         if (lines != null)
             foreach (var line in lines)
                 if (!string.IsNullOrWhiteSpace(line))
-                    further.Add(line);
-        if (further.Count == 0)
+                    usable.Add(line);
+        if (usable.Count == 0)
         {
             Core.Log?.Warning($"calls: '{id}' from {source} has no lines - it does not ring.");
             return false;
@@ -248,7 +248,7 @@ internal static class CallCenter
         // only.
         call.NpcId = npc != null ? npcId.Trim() : null;
         call.Picture = sprite;
-        call.Lines = further.ToArray();
+        call.Lines = usable.ToArray();
         call.OnEvent = onEvent;
         call.Source = source ?? "?";
         // On an existing call, options not named here keep their earlier values; nothing resets
@@ -577,10 +577,10 @@ internal static class CallCenter
         }
 
         // The player is in another call in the meantime.
-        var instance = CallInterface.InstanceExists ? CallInterface.Instance : null;
+        var screen = CallInterface.InstanceExists ? CallInterface.Instance : null;
         // While the game's call screen is open, the ring pauses. RingStarted does not move, so a
         // call whose RingFor has passed is missed as soon as the screen closes.
-        if (instance != null && instance.IsOpen)
+        if (screen != null && screen.IsOpen)
         {
             StopRinging();
             return;
@@ -606,8 +606,8 @@ internal static class CallCenter
         }
         _wasRaised = raised;
         // The incoming-call card shows unless the calls app is already on the screen.
-        var limbsBusy = Registry.IsOnScreen("sideload-calls");
-        ShowCard(call, !limbsBusy);
+        var appOnScreen = Registry.IsOnScreen("sideload-calls");
+        ShowCard(call, !appOnScreen);
         // The phone's ringing setting decides the ring: the ringtone, vibrating, or silent.
         if (CallStore.Mode == "silent")
         {
