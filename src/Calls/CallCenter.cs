@@ -467,8 +467,7 @@ internal static class CallCenter
         call.Drive = true;
         call.DriveLine = line;
         call.DriveNext = Time.time + LineSeconds(call.Lines[line]);
-        var p = Player.Local;
-        call.WasInVehicle = p != null && p.IsInVehicle;
+        call.WasInVehicle = player != null && player.IsInVehicle;
         screen.Close();      // the call simply continues in the small dialog
         DrivePanel.SetLine(call.Lines[line]);
         Core.Log?.Msg($"calls: '{call.Id}' moves to the small dialog at line {line + 1}.");
@@ -904,13 +903,11 @@ internal static class CallCenter
             array[i - start] = new PhoneCallData.Stage { Text = call.Lines[i] };
         data.Stages = array;
         data.onCallCompleted = new UnityEvent();
-        var owner = call;
-        // Each data object gets its own event, and the listener marks only the call captured in
-        // `owner` as completed.
+        // Each data object gets its own event, and the listener marks only this call as completed.
         data.onCallCompleted.AddListener((UnityAction)new Action(() =>
         {
-            owner.Completed = true;
-            Core.Log?.Msg($"calls: the call screen reports '{owner.Id}' complete.");
+            call.Completed = true;
+            Core.Log?.Msg($"calls: the call screen reports '{call.Id}' complete.");
         }));
         call.Data = data;
         return data;
@@ -1131,7 +1128,6 @@ internal static class CallCenter
     /// </summary>
     private static void Changed()
     {
-        var state = StateJson();
-        Bridge.Emit("sideload-calls", "calls.changed", state);
+        Bridge.Emit("sideload-calls", "calls.changed", StateJson());
     }
 }
