@@ -7,7 +7,7 @@ using MelonLoader.Utils;
 using Il2CppTMPro;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using TMC = UnityEngine.TextCore.LowLevel.GlyphRenderMode;
+using GlyphRenderMode = UnityEngine.TextCore.LowLevel.GlyphRenderMode;
 using Sideload.Bundle;
 using Sideload.Css;
 
@@ -157,9 +157,9 @@ internal static class BundleFonts {
         // old asset puts its hash in next.ByHash, which keeps Release from destroying it.
         if (next.ByHash.TryGetValue(hash, out var shared)) {
             asset = shared;
-        } else if (old != null && old.ByHash.TryGetValue(hash, out var fresh)
-                   && fresh != null) {
-            asset = fresh;
+        } else if (old != null && old.ByHash.TryGetValue(hash, out var previous)
+                   && previous != null) {
+            asset = previous;
         } else {
             asset = Create(scope, rule, bytes, hash, label);
         }
@@ -201,7 +201,8 @@ internal static class BundleFonts {
 
         try {
             var asset = TMP_FontAsset.CreateFontAsset(
-                path, 0, SamplingPoint, Padding, TMC.SDFAA, AtlasSize, AtlasSize);
+                path, 0, SamplingPoint, Padding, GlyphRenderMode.SDFAA,
+                AtlasSize, AtlasSize);
             if (asset == null) {
                 Core.Log?.Error(label + " is not loaded - the font engine "
                                 + "refused '" + rule.Source + "' (not a "
