@@ -233,11 +233,11 @@ namespace Sideload.Dom
             // gives left 3 and width 124.
             left = s.BorderWidth.Left.Resolve(W, 0) + s.Padding.Left.Resolve(W, 0);
             top = s.BorderWidth.Top.Resolve(W, 0) + s.Padding.Top.Resolve(W, 0);
-            float h = s.BorderWidth.Right.Resolve(W, 0) + s.Padding.Right.Resolve(W, 0);
-            float v = s.BorderWidth.Bottom.Resolve(W, 0) + s.Padding.Bottom.Resolve(W, 0);
+            float right = s.BorderWidth.Right.Resolve(W, 0) + s.Padding.Right.Resolve(W, 0);
+            float bottom = s.BorderWidth.Bottom.Resolve(W, 0) + s.Padding.Bottom.Resolve(W, 0);
             // These are clamped at zero for when borders and padding exceed the node's size.
-            width = Math.Max(node.Width - left - h, 0f);
-            height = Math.Max(node.Height - top - v, 0f);
+            width = Math.Max(node.Width - left - right, 0f);
+            height = Math.Max(node.Height - top - bottom, 0f);
         }
     }
 }

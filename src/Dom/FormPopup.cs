@@ -337,8 +337,8 @@ namespace Sideload.Dom
             else
             {
                 pad = 0;
-                width = 200 + 20 + 2; // div.panel border-box width: 200 + 2*10 padding + 2*1 border
-                height = 130 + 8 + 12 + 8 + 28 + 20 + 2; // sv + gap + hue + gap + row + 2*10 padding + 2*1 border = 208
+                width = SvWidth + 20 + 2; // div.panel border-box width: 200 + 2*10 padding + 2*1 border
+                height = SvHeight + 8 + HueHeight + 8 + 28 + 20 + 2; // sv + gap + hue + gap + row + 2*10 padding + 2*1 border = 208
             }
             // The width is limited to the viewport less 8px, but never below 40px.
             width = Math.Min(width, Math.Max(viewportW - 8, 40));
