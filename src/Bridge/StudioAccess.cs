@@ -134,10 +134,8 @@ internal static class StudioAccess
         if (view.Script == null)
             return Error($"'{appId}' has no script yet.");
 
-        string value;
-        bool failed;
         // A null code string is evaluated as an empty one.
-        value = view.Script.Evaluate(code ?? "", out failed);
+        string value = view.Script.Evaluate(code ?? "", out bool failed);
 
         // "ok" stays true even when the evaluation threw. "failed" and the returned value carry
         // that outcome.
